@@ -52,13 +52,15 @@ namespace EvlaNex.Presenters {
         }
 
         /// <summary>
-        /// Only claim-type files get a new KWApex setting added. Existing settings for this account
+        /// A new KWApex setting is added only when the page's file type of this kind (claim or
+        /// statement) is KWApex. Existing settings for this account
         /// and file type are updated whatever the file type. If several match, only the first is
         /// written.
         /// </summary>
         public void SetConfigurationKWApexSettingsFromPage(int accountID, string fileType) {
             if (_page.Configuration != null && _page.Configuration.KWApexSettings != null) {
-                if (_page.ClaimFileType == Common.ToInt(Constants.FILE_TYPE_KWAPEX.Code)) {
+                var pageFileType = fileType == Constants.FILE_TYPE_STATEMENT ? _page.StatementFileType : _page.ClaimFileType;
+                if (pageFileType == Common.ToInt(Constants.FILE_TYPE_KWAPEX.Code)) {
                     // Adds a setting only when none exists yet for this account and file type, so
                     // saving twice never creates duplicates.
                     if (_page.Configuration.KWApexSettings.Where(x => x.AccountId == accountID && x.FileType == fileType).Count() == 0) {

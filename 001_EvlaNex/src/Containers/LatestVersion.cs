@@ -1,0 +1,7 @@
+namespace EvlaNex.Containers
+{
+    public class LatestVersion
+    {
+        public string VersionNumber { get; set; }
+    }
+}

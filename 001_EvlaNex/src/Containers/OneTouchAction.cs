@@ -1,0 +1,9 @@
+namespace EvlaNex.Containers
+{
+    public enum OneTouchAction
+    {
+        SEND_CLAIMS,
+        SEND_STATEMENTS,
+        LOGIN_ONLY
+    }
+}

@@ -1,0 +1,3 @@
+#!/bin/sh
+# The tests' browser: records the address it was asked to open.
+echo "$1" > "${TMPDIR:-/tmp}/onetouch-tests-browser.url"
