@@ -142,6 +142,12 @@ namespace OneTouch
             {
                 page.ShowDialog(this);
             }
+            // Get Updates closes the program, but under Mono its Application.Exit ends only the
+            // page's own loop and leaves the process waiting with no window: end it.
+            if (IsDisposed || !Visible)
+            {
+                Environment.Exit(0);
+            }
             LoadConfigurationFromFile();
         }
 
