@@ -88,12 +88,21 @@ namespace OneTouch.Tests
             }
         }
 
-        public static string WaitForBrowserUrl()
+        /// <summary>
+        /// Waits up to ten seconds for a file that a started program writes.
+        /// </summary>
+        public static bool WaitForFile(string path)
         {
-            for (var i = 0; i < 100 && !File.Exists(BrowserUrlFile); i++)
+            for (var i = 0; i < 100 && !File.Exists(path); i++)
             {
                 Thread.Sleep(100);
             }
+            return File.Exists(path);
+        }
+
+        public static string WaitForBrowserUrl()
+        {
+            WaitForFile(BrowserUrlFile);
             return File.ReadAllText(BrowserUrlFile).Trim();
         }
     }

@@ -204,11 +204,7 @@ namespace OneTouch.Tests
 
                     presenter.UpdateOneTouch();
                 }
-                for (var i = 0; i < 100 && !File.Exists(log); i++)
-                {
-                    Thread.Sleep(100);
-                }
-                Assert.True(File.Exists(log));
+                Assert.True(StandIn.WaitForFile(log));
             }
             finally
             {
