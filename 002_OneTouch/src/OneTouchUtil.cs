@@ -76,16 +76,17 @@ namespace OneTouch
                 result = AuthenticationSupport.GetToken(username, password);
                 if (result.Success)
                 {
-                    account.TokenInfo = new TokenInfo(result.Token);
+                    var tokenInfo = new TokenInfo(result.Token);
                     // A successful call can still yield a blank token, which is treated as an
                     // error so an account is never left with an empty token.
-                    if (string.IsNullOrWhiteSpace(account.TokenInfo.Token))
+                    if (string.IsNullOrWhiteSpace(tokenInfo.Token))
                     {
                         result.SetLocalError("An internal error occurred.");
                         DisplayErrorMessageBox(owner, result.ErrorMessage, "Error");
                     }
                     else
                     {
+                        account.TokenInfo = tokenInfo;
                         done = true;
                     }
                 }

@@ -143,6 +143,10 @@ namespace OneTouch.Tests
             Assert.True(result.Success, result.ErrorMessage);
             Assert.Contains(": kwapex.txt</li>", TrackPage(account, true));
             Assert.Equal("~~NEW CLAIM~~\r\n12 34\r\n(PATIENT SMITH)\r\n\r\n", ZipText(LatestBackup()).Replace(Environment.NewLine, "\r\n"));
+
+            string index;
+            Assert.True(FileAccess.GetIndex("AB 12 34 KEY", "KEY", out index));
+            Assert.Equal("12 34", index);
         }
 
         [Fact]

@@ -132,6 +132,13 @@ namespace OneTouch.Tests
             var saved = FileAccess.GetClientConfigurationFromFile(ConfigFile);
             Assert.Equal("C200", saved.Accounts.Single().UserId);
             Assert.Equal(2, saved.KWApexSettings.Single().AccountId);
+
+            configuration.KWApexSettings = null;
+            using (var page = new ConfigurationForm(configuration, new ApexClient { ClientID = "C200" }))
+            {
+                page.RemoveAccount();
+            }
+            Assert.Empty(configuration.Accounts);
         }
 
         [Fact]

@@ -284,7 +284,7 @@ namespace EvlaNex.Presenters {
         public void RemoveCurrentAccountFromConfiguration() {
             if (_page.CurrentClient != null) {
                 var accountID = _page.Configuration.Accounts.Where(x => x.UserId == _page.CurrentClient.ClientID).Select(x => x.Id).SingleOrDefault();
-                _page.Configuration.KWApexSettings = _page.Configuration.KWApexSettings.Where(x => x.AccountId != accountID).ToList();
+                _page.Configuration.KWApexSettings = _page.Configuration.KWApexSettings?.Where(x => x.AccountId != accountID).ToList();
                 _page.Configuration.Accounts = _page.Configuration.Accounts.Where(x => x.UserId != _page.CurrentClient.ClientID).ToList();
             }
         }

@@ -34,9 +34,10 @@ namespace EvlaNex.Repositories
                 temp = line.Substring(0, line.IndexOf(indexKey));
             }
 
-            // When the key is missing, temp stays empty, Split gives one element and the check
-            // below returns false.
-            string[] arr = temp.Split(new char[] { ' ' });
+            // When the key is missing, temp stays empty, Split gives no element and the check
+            // below returns false. Empty parts, such as the one left by the space before the key,
+            // are dropped.
+            string[] arr = temp.Split(new char[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
 
             // if there are fewer than 2 space-separated parts, return false
             if (arr.Length < 2)
@@ -83,35 +84,36 @@ namespace EvlaNex.Repositories
         {
             // The output file is created before the empty-list check, so an empty list still
             // leaves a zip file behind.
-            ZipOutputStream zipOutput = new ZipOutputStream(File.Create(outZipFile));
-
-            if (filesToZip.Count == 0)
+            using (ZipOutputStream zipOutput = new ZipOutputStream(File.Create(outZipFile)))
             {
-                errorMessage = "There are no files to process";
-                return false;
+                if (filesToZip.Count == 0)
+                {
+                    errorMessage = "There are no files to process";
+                    return false;
+                }
+
+                foreach (var file in filesToZip)
+                {
+                    FileInfo fi = new FileInfo(file);
+
+                    ZipEntry entry = new ZipEntry(fi.Name);
+                    using (FileStream fs = File.OpenRead(file))
+                    {
+                        // Each file is read whole into memory. Convert.ToInt32 throws for files
+                        // over int.MaxValue bytes.
+                        byte[] buffer = new byte[Convert.ToInt32(fs.Length)];
+                        fs.Read(buffer, 0, (Int32)fs.Length);
+                        entry.DateTime = fi.LastWriteTime;
+                        entry.Size = fs.Length;
+                        fs.Close();
+                        zipOutput.PutNextEntry(entry);
+                        zipOutput.Write(buffer, 0, buffer.Length);
+                    }
+                }
+
+                zipOutput.Finish();
+                zipOutput.Close();
             }
-
-            foreach (var file in filesToZip)
-            {
-                FileInfo fi = new FileInfo(file);
-
-                ZipEntry entry = new ZipEntry(fi.Name);
-                FileStream fs = File.OpenRead(file);
-
-                // Each file is read whole into memory. Convert.ToInt32 throws for files over
-                // int.MaxValue bytes.
-                byte[] buffer = new byte[Convert.ToInt32(fs.Length)];
-                fs.Read(buffer, 0, (Int32)fs.Length);
-                entry.DateTime = fi.LastWriteTime;
-                entry.Size = fs.Length;
-                fs.Close();
-                zipOutput.PutNextEntry(entry);
-                zipOutput.Write(buffer, 0, buffer.Length);
-
-            }
-
-            zipOutput.Finish();
-            zipOutput.Close();
 
             // Sources are deleted only after the zip is closed, and only when the account flag for
             // this file kind is set.
