@@ -22,7 +22,7 @@ case "${1:-}" in
       python3 stubs/service/service.py --port 8765 --users stubs/service/users.txt >> "${TMPDIR:-/tmp}/onetouch-service.log" 2>&1 &
       sleep 1
     fi
-    cd 002_OneTouch/bin/Debug/net48
+    cd OneTouch/bin/Debug/net48
     if [ -n "${DISPLAY:-}" ]; then mono OneTouch.exe; else xvfb-run -a mono OneTouch.exe; fi ;;
   *)
     echo "usage: $0 test|start" >&2
