@@ -176,8 +176,8 @@ namespace EvlaNex.Presenters {
             var statementKW = new List<KWApexSetting>();
             if (selectedAccount != null) {
                 if (_page.Configuration.KWApexSettings != null) {
-                    claimKW = _page.Configuration.KWApexSettings.Where(x => x.AccountId == selectedAccount.Id && x.FileType == Constants.FILE_TYPE_CLAIM).ToList<KWApexSetting>();
-                    statementKW = _page.Configuration.KWApexSettings.Where(x => x.AccountId == selectedAccount.Id && x.FileType == Constants.FILE_TYPE_STATEMENT).ToList<KWApexSetting>();
+                    claimKW = _page.Configuration.KWApexSettings.Where(x => x.AccountId == selectedAccount.Id && x.FileType == Constants.FILE_TYPE_CLAIM).ToList();
+                    statementKW = _page.Configuration.KWApexSettings.Where(x => x.AccountId == selectedAccount.Id && x.FileType == Constants.FILE_TYPE_STATEMENT).ToList();
                 }
             }
             if (claimKW.Count > 0) {
@@ -197,7 +197,7 @@ namespace EvlaNex.Presenters {
         public KWApexSetting GetNewKWApexSetting() {
             // Defaults shown for an account with no saved setting. They are not added to the
             // configuration until the page is saved.
-            return new KWApexSetting() { IndexKey = " M ", IndexOffset = "0", DataKey = " M ", DataOffset = "0", ClaimMarkerPos = "B", EOLCharacters = "10",
+            return new KWApexSetting() { IndexKey = " M ", IndexOffset = "0", DataKey = " M ", DataOffset = "0", ClaimMarkerPos = Constants.CLAIM_MARKER_POSITION_BEGINNING, EOLCharacters = "10",
                 SpoolFolder = @"C:\Windows\System32\spool\PRINTERS\", MoreThanOneClaimPerFile = true };
         }
 
@@ -270,7 +270,7 @@ namespace EvlaNex.Presenters {
             General returnGeneral = null;
             // Returns null when there is no configuration or no General section, and
             // SetPageGeneralValues then leaves the browser path as it is.
-            if (_page.Configuration != null && _page.Configuration.General != null && _page.Configuration.General != null) {
+            if (_page.Configuration != null && _page.Configuration.General != null) {
                 returnGeneral = _page.Configuration.General;
             }
             return returnGeneral;
@@ -374,8 +374,7 @@ namespace EvlaNex.Presenters {
         }
 
         public bool UpdateConfigFile(string xmlText) {
-            var worked = FileAccess.SaveConfigXML(xmlText);
-            return worked;
+            return FileAccess.SaveConfigXML(xmlText);
         }
 
         public RemoteCallResult GetConfigXML(string username, string password) {
