@@ -55,14 +55,13 @@ namespace EvlaNex.Presenters {
 
         public string GetBrowserExePath() {
             var browserPath = "";
-            if (_page.Configuration != null && _page.Configuration.General != null && _page.Configuration.General != null && !Common.IsNullOrEmpty(_page.Configuration.General.AlternativeBrowserPath)) {
+            if (_page.Configuration != null && _page.Configuration.General != null && !Common.IsNullOrEmpty(_page.Configuration.General.AlternativeBrowserPath)) {
                 browserPath = _page.Configuration.General.AlternativeBrowserPath;
             }
             return browserPath;
         }
 
         public string GetLoginUrl(string loginSessionId) {
-            string urlToReturn = string.Empty;
             // The login URL's own query is parsed and kept; sessionId is added or replaced in it.
             UriBuilder loginUrl = new UriBuilder(Constants.ONETOUCH_LOGIN_URL);
             if (loginUrl.Port == 443) {
@@ -72,8 +71,7 @@ namespace EvlaNex.Presenters {
             var queryString = System.Web.HttpUtility.ParseQueryString(loginUrl.Query);
             queryString["sessionId"] = loginSessionId;
             loginUrl.Query = queryString.ToString();
-            urlToReturn = loginUrl.ToString();
-            return urlToReturn;
+            return loginUrl.ToString();
         }
 
         /// <summary>
@@ -81,7 +79,6 @@ namespace EvlaNex.Presenters {
         /// redir value goes into the query string after sessionId.
         /// </summary>
         public string GetTrackPageUrl(string loginSessionId, bool isClaims) {
-            var statementTrackUrl = string.Empty;
             var trackingPageUrlPath = isClaims ? Constants.ONETOUCH_CLAIM_URL_PATH_ONLY : Constants.ONETOUCH_STATEMENT_URL_PATH_ONLY;
             // Add redirect
             var cType = isClaims ? "Claims" : "Statements";
@@ -91,8 +88,7 @@ namespace EvlaNex.Presenters {
             var queryString = System.Web.HttpUtility.ParseQueryString(relLoginUrl.Query);
             queryString["redir"] = urlPathAndTypeToRedirectTo;
             relLoginUrl.Query = queryString.ToString();
-            statementTrackUrl = relLoginUrl.ToString();
-            return statementTrackUrl;
+            return relLoginUrl.ToString();
         }
 
         public Account GetSelectedAccount() {

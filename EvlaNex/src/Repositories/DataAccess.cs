@@ -277,9 +277,7 @@ namespace EvlaNex.Repositories
         private static RemoteCallResult GetSessionId(string userName, string token, string appVersion)
         {
             OneTouchAPI.OneTouchAPI api = new OneTouchAPI.OneTouchAPI();
-            string response = string.Empty;
-
-            response = api.AuthenticateOneTouchApp(userName, Util.GetMachineGuid().ToString(), token, appVersion);
+            string response = api.AuthenticateOneTouchApp(userName, Util.GetMachineGuid().ToString(), token, appVersion);
 
             return RemoteCallResult.FromJson(response);
         }

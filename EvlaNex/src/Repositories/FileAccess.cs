@@ -435,9 +435,7 @@ namespace EvlaNex.Repositories
 
         public static bool ConfigFileExists()
         {
-            bool exists = System.IO.File.Exists(Core.Constants.FILE_PATH_APEX_CONFIG_XML_MY_DOCUMENTS);
-
-            return exists;
+            return System.IO.File.Exists(Core.Constants.FILE_PATH_APEX_CONFIG_XML_MY_DOCUMENTS);
         }
 
         public static string GetConfigXML()
